@@ -40,6 +40,9 @@ public class UninstallTests
             using (Process uninstall = box.Start("mono", "\"" + uninstaller + "\"", stubs))
             {
                 Sandbox.Answer(" MiniTogo$");
+                // The last message is left open past the two-second wait: the folder stays while the uninstaller runs.
+                Thread.Sleep(3500);
+                Assert.True(File.Exists(uninstaller));
                 Sandbox.Answer("^MiniTogo$");
                 Assert.True(uninstall.WaitForExit(30000));
             }

@@ -57,6 +57,8 @@ internal static class MiniTogoUninstall
         {
         }
 
+        MessageBox.Show("MiniTogo 已卸载，本地账号和游戏资料仍然保留。", "MiniTogo", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
         // Three pings to localhost wait about two seconds, letting this process exit and release
         // its executable before rmdir deletes the folder.
         string arguments = "/c ping 127.0.0.1 -n 3 > nul & rmdir /s /q \"" + installDir + "\"";
@@ -64,7 +66,6 @@ internal static class MiniTogoUninstall
         startInfo.CreateNoWindow = true;
         startInfo.WindowStyle = ProcessWindowStyle.Hidden;
         Process.Start(startInfo);
-        MessageBox.Show("MiniTogo 已卸载，本地账号和游戏资料仍然保留。", "MiniTogo", MessageBoxButtons.OK, MessageBoxIcon.Information);
         return 0;
     }
 }
